@@ -1,0 +1,23 @@
+/*
+ * Application entry point: turns on visual styles and GDI-based text rendering by default, then
+ * runs Form1 on an STA thread until it closes.
+ */
+using System;
+using System.Windows.Forms;
+
+namespace WindowsFormsApplication1
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Form1());
+        }
+    }
+}
