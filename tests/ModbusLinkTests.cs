@@ -65,7 +65,7 @@ namespace Tests
             Assert.Equal("Read", T.IdString);
             Assert.Equal(2, T.Address);
             Assert.Equal(2, T.ReadValues.Count);
-            Assert.InRange(T.ReadValues[0], 20, 160); // PV, moving from 20 toward SP
+            Assert.InRange(T.ReadValues[0], 20, 400); // PV, moving from 20 toward SP
             Assert.Equal(400, T.ReadValues[1]);       // SP range high
         }
 

@@ -241,7 +241,7 @@ namespace Talvevan
 
         public void Reset()
         {
-            position = 0;
+            position = -1;
         }
 
         public object Current
