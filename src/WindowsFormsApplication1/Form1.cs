@@ -47,9 +47,9 @@ namespace WindowsFormsApplication1
         internal DataLogging Logging;
         public AutoTuneClass AutoTune;
         /// <summary>
-        /// Probe replies still awaited; the zones are known when it reaches 0.
+        /// Addresses whose probe reply is still awaited; the zones are known when it is empty.
         /// </summary>
-        int ProbesPending;
+        List<byte> Probing = new List<byte>();
 
         //-------[Protected: Dispose( bool disposing ) ]-------------------
         protected override void Dispose(bool disposing)
@@ -328,9 +328,14 @@ namespace WindowsFormsApplication1
             Logging.StopLogging();
             Devices = new List<Device>();
             listViewZones.Items.Clear();
-            ProbesPending = int.Parse(Selector.CurrentMaxAddress);
-            for (int Address = 1; Address <= ProbesPending; Address++)
+            // Probes of an earlier round that are not sent yet are dropped.
+            lock (ModClient.TxQueue) ModClient.TxQueue.RemoveAll(t => t.IdString == "Probe");
+            Probing.Clear();
+            for (int Address = 1; Address <= int.Parse(Selector.CurrentMaxAddress); Address++)
+            {
+                Probing.Add((byte)Address);
                 ModClient.ReadHolding((byte)Address, 32, 3, "Probe", true);
+            }
         }
         //-------[Private: SelectedZone() ]----------------
         Device SelectedZone()
@@ -352,8 +357,8 @@ namespace WindowsFormsApplication1
                 Device Zone = Devices.Find(d => d.Address == T.Address);
                 if (T.IdString == "Probe")
                 {
-                    ProbesPending--;
-                    if (T.State == "Success" && Zone == null)
+                    if (!Probing.Remove(T.Address)) continue;
+                    if (T.State == "Success")
                     {
                         Zone = new Device();
                         Zone.Address = T.Address;
@@ -365,7 +370,7 @@ namespace WindowsFormsApplication1
                         Item.SubItems.Add("");
                         Item.Tag = Zone;
                     }
-                    if (ProbesPending == 0)
+                    if (Probing.Count == 0)
                     {
                         Logging.Devices = Devices;
                         Logging.StartLogging();
@@ -391,7 +396,7 @@ namespace WindowsFormsApplication1
                 Item.SubItems[3].Text = ((Device)Item.Tag).Pv.ToString();
             }
             // Polls wait for an idle link, so they never pile up behind probes or downloads.
-            if (ProbesPending == 0 && ModClient.TxQueue.Count == 0)
+            if (Probing.Count == 0 && ModClient.TxQueue.Count == 0)
                 foreach (Device Zone in Devices) ModClient.ReadHolding(Zone.Address, 32, 3, "Poll", true);
 
             // The lock is held only to copy: the link waits on it while its reply is arriving.
@@ -450,7 +455,7 @@ namespace WindowsFormsApplication1
         {
             Logging.Enabled = checkBoxLogging.Checked;
             Logging.SaveEnable();
-            if (Logging.Enabled && ProbesPending == 0) Logging.StartLogging();
+            if (Logging.Enabled && Probing.Count == 0) Logging.StartLogging();
             else Logging.StopLogging();
         }
         //-------[Private: buttonDownload_Click() ]----------------
