@@ -408,7 +408,7 @@ namespace WindowsFormsApplication1
             }
             foreach (string Line in Lines) listBoxMonitor.Items.Add(Line);
             while (listBoxMonitor.Items.Count > 500) listBoxMonitor.Items.RemoveAt(0);
-            listBoxMonitor.TopIndex = listBoxMonitor.Items.Count - 1;
+            if (Lines.Count > 0) listBoxMonitor.TopIndex = listBoxMonitor.Items.Count - 1;
         }
         //-------[Private: comboBoxPort_SelectedIndexChanged() ]----------------
         private void comboBoxPort_SelectedIndexChanged(object sender, EventArgs e)
