@@ -48,11 +48,17 @@ namespace Tests
             lock (Client.TxQueue) Client.TxQueue.Add(T);
         }
 
-        public void Dispose()
+        // Ends the link's thread, then closes its port, so that the next link has the line alone.
+        public static void Stop(ModbusClient Client)
         {
             Client.Link.Stop();
             Thread.Sleep(50);
             Client.Link.CommPort.Close();
+        }
+
+        public void Dispose()
+        {
+            Stop(Client);
         }
 
         [Fact]

@@ -74,9 +74,7 @@ namespace Tests
             Client.ReadHolding(Address, 68, 1, "Check", true);
             List<short> Values = ModbusLinkTests.Response(Client).ReadValues;
             Values.AddRange(ModbusLinkTests.Response(Client).ReadValues);
-            Client.Link.Stop();
-            Thread.Sleep(50);
-            Client.Link.CommPort.Close();
+            ModbusLinkTests.Stop(Client);
             return Values;
         }
 

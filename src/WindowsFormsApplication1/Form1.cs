@@ -475,7 +475,8 @@ namespace WindowsFormsApplication1
             FormDownloadManager Manager = new FormDownloadManager();
             Manager.DownloadType = DownloadType;
             Manager.FileName = FileName;
-            if (SelectedZone() != null) Manager.Address = SelectedZone().Address;
+            Device Zone = SelectedZone();
+            if (Zone != null) Manager.Address = Zone.Address;
             Manager.DeviceList = Devices;
             Manager.ModClient = ModClient;
             Manager.UpdateCaption();
@@ -485,8 +486,9 @@ namespace WindowsFormsApplication1
         //-------[Private: buttonTune_Click() ]----------------
         private void buttonTune_Click(object sender, EventArgs e)
         {
-            if (SelectedZone() == null) return;
-            AutoTune.TuningDevice = SelectedZone();
+            Device Zone = SelectedZone();
+            if (Zone == null) return;
+            AutoTune.TuningDevice = Zone;
             AutoTune.Start();
         }
         //-------[Private: buttonStop_Click() ]----------------
