@@ -124,10 +124,11 @@ namespace Tests
             Assert.Equal(1u, Client.Link.Metrics.SecondRetries);
         }
 
-        [Fact]
-        public void ReplyWithBadCrcIsAFault()
+        // Runs Job with the link on one end of a pty pair of its own and the test as the device on
+        // the other end.
+        void WithDevice(Action<SerialPort, Process> Job)
         {
-            string Master = Path.GetTempPath() + "crc-master", Slave = Path.GetTempPath() + "crc-slave";
+            string Master = Path.GetTempPath() + "link-master", Slave = Path.GetTempPath() + "link-slave";
             File.Delete(Master);
             File.Delete(Slave);
             Process Socat = Process.Start("socat", "pty,raw,echo=0,link=" + Master + " pty,raw,echo=0,link=" + Slave);
@@ -137,21 +138,64 @@ namespace Tests
                 SerialPort Device = new SerialPort(Slave);
                 Device.Open();
                 Open(Master);
-                Client.ReadHolding(1, 33, 1, "Read", true);
-                byte[] Request = new byte[8];
-                for (int n = 0; n < 8; ) n += Device.Read(Request, n, 8 - n);
-                Thread.Sleep(40);
-                Device.Write(new byte[] { 1, 3, 2, 1, 0x90, 0x12, 0x34 }, 0, 7);
-                Transaction T = Response(Client);
-                Device.Close();
-                Assert.Equal("Fault", T.State);
-                Assert.Equal(1u, T.Metrics.BadCrc);
-                Assert.Equal(1u, Client.Link.Metrics.BadCrc);
+                Job(Device, Socat);
             }
             finally
             {
-                Socat.Kill();
+                if (!Socat.HasExited) Socat.Kill();
             }
+        }
+
+        static void ReadRequest(SerialPort Device)
+        {
+            byte[] Request = new byte[8];
+            for (int n = 0; n < 8; ) n += Device.Read(Request, n, 8 - n);
+        }
+
+        [Fact]
+        public void ReplyWithBadCrcIsAFaultAndNotSentAgain()
+        {
+            WithDevice((Device, Socat) =>
+            {
+                Client.ReadHolding(1, 33, 1, "Read", true);
+                ReadRequest(Device);
+                Thread.Sleep(40);
+                Device.Write(new byte[] { 1, 3, 2, 1, 0x90, 0x12, 0x34 }, 0, 7);
+                Transaction T = Response(Client);
+                Assert.Equal("Fault", T.State);
+                Assert.Equal(1u, T.Metrics.BadCrc);
+                Assert.Equal(1u, Client.Link.Metrics.BadCrc);
+                Thread.Sleep(500); // past the request's 200 ms timeout
+                Assert.Equal(0, Device.BytesToRead);
+            });
+        }
+
+        [Fact]
+        public void ReplyRightAfterTheRequestIsKept()
+        {
+            WithDevice((Device, Socat) =>
+            {
+                Client.ReadHolding(1, 33, 1, "Read", true);
+                ReadRequest(Device);
+                List<byte> Reply = new List<byte> { 1, 3, 2, 1, 0x90 };
+                new Crc().AddFrameCrc(Reply);
+                Device.Write(Reply.ToArray(), 0, Reply.Count);
+                Transaction T = Response(Client);
+                Assert.Equal("Success", T.State);
+                Assert.Equal(0, T.RetryNumber);
+            });
+        }
+
+        [Fact]
+        public void RequestOnALostLineTimesOut()
+        {
+            WithDevice((Device, Socat) =>
+            {
+                Socat.Kill();
+                Socat.WaitForExit();
+                Client.ReadHolding(1, 33, 1, "Read", true);
+                Assert.Equal("TimedOut", Response(Client).State);
+            });
         }
 
         [Fact]

@@ -34,8 +34,8 @@ namespace Modbus
         private const byte BROADCAST = 255;
 
         /// <summary>
-        /// Set to waiting by ReadyToRx after each transmit. Set back to ready when a reply is
-        /// parsed or when retries run out.
+        /// Set to waiting by ReadyToRx after each transmit, or by Send when sending fails. Set back
+        /// to ready when a reply is parsed or when retries run out.
         /// </summary>
         private byte State;
 
@@ -167,7 +167,7 @@ namespace Modbus
             }
             // Once Stop clears Running, pending requests are discarded and never returned on
             // RxQueue.
-            Parent.TxQueue.Clear();
+            lock (Parent.TxQueue) Parent.TxQueue.Clear();
             LogMessage("End");
         }
 
@@ -210,13 +210,14 @@ namespace Modbus
 
                 switch (CurrentTrans.Command)
                 {
-                    // No reply is awaited here. State stays ready-to-send, so the loop moves
-                    // straight to the next queued request, and LongValue is taken as the new baud
-                    // rate.
+                    // No reply is awaited here. State is ready-to-send, also after a retry, so the
+                    // loop moves straight to the next queued request, and LongValue is taken as the
+                    // new baud rate.
                     case "ChangeBaud":
                         CommPort.Close();
                         CommPort.BaudRate = CurrentTrans.LongValue;
                         CommPort.Open();
+                        State = eSTATE_READY_TO_SEND;
                         break;
                
 
@@ -245,7 +246,9 @@ namespace Modbus
                         break;
                 }
             }
-            catch { }
+            // A send that fails, such as a write or a reopen that throws, is left to the timeout,
+            // which resends it and at last returns it TimedOut.
+            catch { State = eSTATE_WAITING_FOR_RESPONSE; }
         }
 
         /// <summary>
@@ -376,8 +379,9 @@ namespace Modbus
         }
 
         /// <summary>
-        /// Appends the CRC to Frame in place, waits 20 ms as a gap before every transmit, stamps
-        /// SentTime and writes the bytes.
+        /// Appends the CRC to Frame in place, waits 20 ms as a gap before every transmit, discards
+        /// whatever bytes the port holds, so stale bytes are not counted toward the new reply,
+        /// stamps SentTime and writes the bytes.
         /// </summary>
         private void TxFrame(List<byte> Frame)
         {
@@ -387,6 +391,12 @@ namespace Modbus
             //Pause here to give the slave time to process the read request and prepare the reply
             //but do it on departures.  Its a polled bus.
             Thread.Sleep(20);
+
+            //Clear the buffer of any trash due to early detection of good message
+            while (CommPort.IsOpen && CommPort.BytesToRead > 0)
+            {
+                byte X = (byte)CommPort.ReadByte();
+            }
             
             // SentTime is restamped on every retry. TimeOnWire therefore covers only the last try,
             // while TimeInQueue in QueueResponse includes the earlier tries.
@@ -400,19 +410,10 @@ namespace Modbus
         }
 
         /// <summary>
-        /// Waits 10 ms and discards whatever bytes the port holds before switching to waiting, so
-        /// stale bytes are not counted toward the new reply.
+        /// Switches to waiting at once, so a reply that starts right after the request is kept.
         /// </summary>
         private void ReadyToRx()
         {
-            //Clear the buffer of any trash due to early detection of good message
-            Thread.Sleep(10);
-            while (CommPort.BytesToRead > 0)
-            {
-                byte X = (byte)CommPort.ReadByte();
-            }
-           
-
             State = eSTATE_WAITING_FOR_RESPONSE;
         }
 
@@ -507,6 +508,8 @@ namespace Modbus
                     CurrentTrans.Metrics.BadCrc = 1;
                     CurrentTrans.State = "Fault";
                     QueueResponse(CurrentTrans);
+                    CurrentTrans = null;
+                    State = eSTATE_READY_TO_SEND;
                     return;
                 }
 
@@ -518,6 +521,8 @@ namespace Modbus
                     CurrentTrans.Metrics.FrameLengthError = 1;
                     CurrentTrans.State = "Fault";
                     QueueResponse(CurrentTrans);
+                    CurrentTrans = null;
+                    State = eSTATE_READY_TO_SEND;
                     return;
                 }
 
