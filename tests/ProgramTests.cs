@@ -208,6 +208,8 @@ namespace Tests
 
             Pump(() => Math.Abs(Zone.Pv - Zone.Sp) <= 1, 60);
             Find<Button>(Window, "buttonTune").PerformClick();
+            var Axis = Window.AutoTune.MyChart.ChartAreas[0].AxisY;
+            Assert.True(Axis.Minimum < Zone.Pv && Zone.Pv < Axis.Maximum);
             DataGridView Grid = Find<DataGridView>(Window, "dataGridViewTune");
             Func<int, string> Cell = Row => (string)Grid.Rows[Row].Cells[1].Value;
             Pump(() => Cell(14) == "2 = On-Off");

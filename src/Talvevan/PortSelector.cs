@@ -227,7 +227,8 @@ namespace Talvevan
         public System.Collections.IEnumerator GetEnumerator()
         {
             // The class is its own enumerator, so every foreach over one instance shares the same
-            // cursor.
+            // cursor, which each foreach starts again before the first port.
+            Reset();
             return (System.Collections.IEnumerator)this;
         }
 

@@ -223,8 +223,8 @@ namespace WindowsFormsApplication1
             MyChart.Series[1].Points.Clear();
             Max = 0;
             Min = 1000;
-            MyChart.ChartAreas[0].AxisY.Maximum = Max + 5;
-            MyChart.ChartAreas[0].AxisY.Minimum = Min - 5;
+            MyChart.ChartAreas[0].AxisY.Maximum = TuningDevice.Pv + 5;
+            MyChart.ChartAreas[0].AxisY.Minimum = TuningDevice.Pv - 5;
             // Seeds LastPv from the current reading so the first tick cannot detect a crossing
             // against a stale value.
             LastPv = TuningDevice.Pv;

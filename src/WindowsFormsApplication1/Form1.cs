@@ -314,7 +314,6 @@ namespace WindowsFormsApplication1
         void ListPorts()
         {
             comboBoxPort.Items.Clear();
-            Selector.Reset();
             foreach (PortInfo Info in Selector)
             {
                 comboBoxPort.Items.Add(Info.ComName + (Info.Available ? "  (available)" : "  (not available)"));

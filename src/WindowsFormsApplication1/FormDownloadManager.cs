@@ -3,7 +3,8 @@
  * device in DeviceList, then shows progress while the writes drain. Before showing it, the caller
  * sets DownloadType ("All" or anything else), FileName, Address or DeviceList, and ModClient, then
  * calls UpdateCaption. Download parses the file and issues one Modbus write per value through
- * ModClient for each target. It then starts a 100 ms timer that follows ModClient.TxQueue
+ * ModClient for each target; a file that can't be read stops it with a message and leaves the
+ * dialog open. Otherwise it starts a 100 ms timer that follows ModClient.TxQueue
  * shrinking toward empty. When the queue is nearly empty, the bar is filled, the form waits two
  * seconds and then disposes itself.
  */
@@ -129,15 +130,15 @@ namespace WindowsFormsApplication1
             try
             {
                 // In "All" mode the same file is parsed and written once per device, in DeviceList
-                // order.
+                // order, until one fails.
                 if (DownloadType == "All")
                 {
                     foreach (Device d in DeviceList)
-                        DownloadFile(d.Address, FileName);
+                        if (!DownloadFile(d.Address, FileName)) return;
                 }
                 else
                 {
-                    DownloadFile(Address, FileName);
+                    if (!DownloadFile(Address, FileName)) return;
                 }
 
                 // The bar's range is the TxQueue length right after the writes are issued,
@@ -198,13 +199,14 @@ namespace WindowsFormsApplication1
             }
         }
         //--------------[Private: DownloadFile()] -------------------------
-        void DownloadFile(byte Address, string FileName)
+        bool DownloadFile(byte Address, string FileName)
         {
+            System.IO.StreamReader file = null;
             try
             {
                 // Reads the file as twelve lines, each a short integer, in the order below. A
                 // missing or non-numeric line makes short.Parse throw.
-                System.IO.StreamReader file = System.IO.File.OpenText(FileName);
+                file = System.IO.File.OpenText(FileName);
 
                 Device TempDevice = new Device();
 
@@ -253,19 +255,23 @@ namespace WindowsFormsApplication1
                 ModClient.WriteSingle(Address, (UInt16)33, TempDevice.SetPointRangeHigh, "WriteParam", true);
                 ModClient.WriteSingle(Address, (UInt16)42, TempDevice.IndirectMethod, "WriteParam", true);
                 file.Close();
+                return true;
             }
             catch (Exception e)
             {
-                // The error is reported per device, so a bad file in "All" mode raises one message
-                // box for each device.
+                // The error is reported and the caller stops, so a bad file in "All" mode raises one
+                // message box.
                 MessageBox.Show("Error in DownloadFile() \r\n" + e.Message, "Exception", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
+                if (file != null) file.Close();
+                return false;
             }
         }
 
         private void buttonCancel_Click(object sender, EventArgs e)
         {
-            // Disposing closes the dialog. This handler does not touch writes already issued to
-            // ModClient.
+            // Disposing closes the dialog, once the progress timer is stopped. This handler does not
+            // touch writes already issued to ModClient.
+            ProgressTimer.Enabled = false;
             this.Dispose();
         }
 
