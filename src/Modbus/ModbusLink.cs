@@ -395,7 +395,7 @@ namespace Modbus
             //Clear the buffer of any trash due to early detection of good message
             while (CommPort.IsOpen && CommPort.BytesToRead > 0)
             {
-                byte X = (byte)CommPort.ReadByte();
+                CommPort.ReadByte();
             }
             
             // SentTime is restamped on every retry. TimeOnWire therefore covers only the last try,
@@ -481,7 +481,7 @@ namespace Modbus
             try
             {
                 CurrentTrans.RxTime = DateTime.Now;
-                CurrentTrans.TimeOnWire = CurrentTrans.RxTime - CurrentTrans.SentTime; ;
+                CurrentTrans.TimeOnWire = CurrentTrans.RxTime - CurrentTrans.SentTime;
                 LogRx(RxFrame);
                 // Milliseconds is only the millisecond component of the TimeSpan, so 1.25 s logs
                 // 250.
@@ -525,9 +525,6 @@ namespace Modbus
                     State = eSTATE_READY_TO_SEND;
                     return;
                 }
-
-                byte RxDeviceAddress = RxFrame[0];
-
 
                 switch (RxFrame[1])
                 {
@@ -638,16 +635,6 @@ namespace Modbus
         private void WriteMultipleRegistersResponseHandler()
         {
           //Yet again just echoing the old data so we dont bother to look at it.
-            TwoByteInt RegVal = new TwoByteInt();
-            RegVal.UInteger16 = 0;
-            RegVal.Byte2 = RxFrame[2];
-            RegVal.Byte1 = RxFrame[3];
-
-            TwoByteInt NumOfRegsWritten = new TwoByteInt();
-            NumOfRegsWritten.UInteger16 = 0;
-            NumOfRegsWritten.Byte2 = RxFrame[4];
-            NumOfRegsWritten.Byte1 = RxFrame[5];
-
          CurrentTrans.State = "Success";
 
             QueueResponse(CurrentTrans);
@@ -731,8 +718,6 @@ namespace Modbus
 
         private void LogTx(List<byte> Frame)
         {
-            string Temp;
-
             // Checked before the lock because locking on a null reference throws.
             if (MonitorQueue == null) return;
 
@@ -740,28 +725,22 @@ namespace Modbus
             {
                 if (MonitorQueue != null)
                 {
-                    Temp = "TX: ";
                     // BitConverter.ToString gives hyphen-separated hex, so bytes 01 and 03 become
                     // "01-03".
-                    Temp += BitConverter.ToString(Frame.ToArray());
-                    MonitorQueue.Add(Temp);
+                    MonitorQueue.Add("TX: " + BitConverter.ToString(Frame.ToArray()));
                 }
             }
         }
 
         private void LogRx(List<byte> Frame)
         {
-            string Temp;
-
             if (MonitorQueue == null) return;
 
             lock (MonitorQueue)
             {
                 if (MonitorQueue != null)
                 {
-                    Temp = "RX: ";
-                    Temp += BitConverter.ToString(Frame.ToArray());
-                    MonitorQueue.Add(Temp);
+                    MonitorQueue.Add("RX: " + BitConverter.ToString(Frame.ToArray()));
                 }
             }
         }
