@@ -229,7 +229,7 @@ namespace Talvevan
             // The class is its own enumerator, so every foreach over one instance shares the same
             // cursor, which each foreach starts again before the first port.
             Reset();
-            return (System.Collections.IEnumerator)this;
+            return this;
         }
 
         public bool MoveNext()
@@ -249,7 +249,7 @@ namespace Talvevan
         {
             get
             {
-                return (PortInfo)Ports[position];
+                return Ports[position];
             }
         }
         #endregion

@@ -211,49 +211,36 @@ namespace WindowsFormsApplication1
                 Device TempDevice = new Device();
 
                 // begin reading file
-                string FileLine;
-                FileLine = file.ReadLine();
-                TempDevice.Sp = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.LimitHighSetPoint = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.AlarmHighSetPoint = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.AlarmLowSetPoint = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.Propband = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.Integral = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.Derivative = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.CycleTime = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.OnOffHysteresis = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.LimitCompare = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.SetPointRangeHigh = short.Parse(FileLine);
-                FileLine = file.ReadLine();
-                TempDevice.IndirectMethod = short.Parse(FileLine);
+                TempDevice.Sp = short.Parse(file.ReadLine());
+                TempDevice.LimitHighSetPoint = short.Parse(file.ReadLine());
+                TempDevice.AlarmHighSetPoint = short.Parse(file.ReadLine());
+                TempDevice.AlarmLowSetPoint = short.Parse(file.ReadLine());
+                TempDevice.Propband = short.Parse(file.ReadLine());
+                TempDevice.Integral = short.Parse(file.ReadLine());
+                TempDevice.Derivative = short.Parse(file.ReadLine());
+                TempDevice.CycleTime = short.Parse(file.ReadLine());
+                TempDevice.OnOffHysteresis = short.Parse(file.ReadLine());
+                TempDevice.LimitCompare = short.Parse(file.ReadLine());
+                TempDevice.SetPointRangeHigh = short.Parse(file.ReadLine());
+                TempDevice.IndirectMethod = short.Parse(file.ReadLine());
 
                 //// now program the devices
 
-                ModClient.WriteSingle(Address, (UInt16)34, TempDevice.Sp, "WriteParam", true);
+                ModClient.WriteSingle(Address, 34, TempDevice.Sp, "WriteParam", true);
                 // All parsing finishes before any write, so a bad file sends nothing to that
                 // device. Registers are written in a different order from the file lines and end
                 // with register 42, the mode register AutoTuneClass also writes.
-                ModClient.WriteSingle(Address, (UInt16)43, TempDevice.LimitHighSetPoint, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)35, TempDevice.AlarmHighSetPoint, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)36, TempDevice.AlarmLowSetPoint, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)37, TempDevice.Propband, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)38, TempDevice.Integral, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)39, TempDevice.Derivative, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)40, TempDevice.CycleTime, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)41, TempDevice.OnOffHysteresis, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)68, TempDevice.LimitCompare, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)33, TempDevice.SetPointRangeHigh, "WriteParam", true);
-                ModClient.WriteSingle(Address, (UInt16)42, TempDevice.IndirectMethod, "WriteParam", true);
+                ModClient.WriteSingle(Address, 43, TempDevice.LimitHighSetPoint, "WriteParam", true);
+                ModClient.WriteSingle(Address, 35, TempDevice.AlarmHighSetPoint, "WriteParam", true);
+                ModClient.WriteSingle(Address, 36, TempDevice.AlarmLowSetPoint, "WriteParam", true);
+                ModClient.WriteSingle(Address, 37, TempDevice.Propband, "WriteParam", true);
+                ModClient.WriteSingle(Address, 38, TempDevice.Integral, "WriteParam", true);
+                ModClient.WriteSingle(Address, 39, TempDevice.Derivative, "WriteParam", true);
+                ModClient.WriteSingle(Address, 40, TempDevice.CycleTime, "WriteParam", true);
+                ModClient.WriteSingle(Address, 41, TempDevice.OnOffHysteresis, "WriteParam", true);
+                ModClient.WriteSingle(Address, 68, TempDevice.LimitCompare, "WriteParam", true);
+                ModClient.WriteSingle(Address, 33, TempDevice.SetPointRangeHigh, "WriteParam", true);
+                ModClient.WriteSingle(Address, 42, TempDevice.IndirectMethod, "WriteParam", true);
                 file.Close();
                 return true;
             }
